@@ -71,9 +71,8 @@ internal class ProcessInternalCommandsCommandHandler : ICommandHandler<ProcessIn
                         await task;
 
                         // if it was a Task<TResult>, try to read its Result (if any)
-                        Type taskType = task.GetType().BaseType;
-                        // The runtime type may be a subclass of Task<TResult>, so the check is
-                        // made on its base type.
+                        Type taskType = executorMethod.ReturnType;
+                        // Declared type: a task that completes at once is Task<TResult> itself.
                         if (taskType.IsGenericType && taskType.GetGenericTypeDefinition() == typeof(Task<>))
                         {
                             var resultProp = taskType.GetProperty("Result");

@@ -1,0 +1,4 @@
+namespace IxneLio.Core.CQRS.Application;
+
+[Transactional]
+public record ProcessInternalCommandsCommand : ICommand<IEnumerable<object>>;
