@@ -92,7 +92,7 @@ internal class ProcessInternalCommandsCommandHandler : ICommandHandler<ProcessIn
                         item.ProcessCommandSuccess();
                         continue;
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                     {
                         item.ProcessCommandFailure(ex);
                         continue;
