@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Threading;
 using IxneLio.Core.CQRS.Domain;
 using IxneLio.Core.CQRS.Domain.InternalCommandSpecifications;
 using IxneLio.Core.CQRS.Infrastructure;
